@@ -13,14 +13,14 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument
         public const string ModelDefinitionType = "NationalInstruments.InstrumentFramework.LvDllDocument";
 
         /// <summary>
-        /// No setter or initializer, so this stays null; the explicit interface properties below
-        /// are likewise always null.
+        /// No setter or initializer, so this stays null. The explicit interface properties below
+        /// hand the host this document type's model type and the definition type to create.
         /// </summary>
         public string PluginType { get; }
 
-        string NationalInstruments.InstrumentFramework.HostedContent.IDiscoverHostedContent.ModelDefinitionType { get; }
+        string NationalInstruments.InstrumentFramework.HostedContent.IDiscoverHostedContent.ModelDefinitionType => ModelDefinitionType;
 
-        string NationalInstruments.InstrumentFramework.HostedContent.IDiscoverHostedContent.DefinitionType { get; }
+        string NationalInstruments.InstrumentFramework.HostedContent.IDiscoverHostedContent.DefinitionType => SourceModel.LvDllDefinition.DefinitionType;
 
         [System.ComponentModel.Composition.Import]
         public NationalInstruments.Composition.ICompositionHost Host { get; set; }
@@ -44,7 +44,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument
         /// plugin path and VI.
         /// </summary>
         public System.Collections.Generic.IEnumerable<NationalInstruments.InstrumentFramework.HostedContent.IHostedPluginInformation> QueryPluginInformation() {
-            return LvPluginDiscovery.Instance.GetLabviewPlugins();
+            return SourceModel.LvPluginDiscovery.Instance.GetLabviewPlugins();
         }
 
     }

@@ -16,7 +16,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
         protected override async Task OnProjectCloseAsync(Envoy associatedEnvoy)
         {
             // No-op if there are no GPlugin documents open.
-            await GPluginSessionManager.WaitForCloseSessionsCompleteAsync(associatedEnvoy.Project);
+            await GPluginSessionManager.WaitForCloseSessionCompleteAsync(associatedEnvoy.Project);
             await base.OnProjectCloseAsync(associatedEnvoy);
         }
 

@@ -24,6 +24,12 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
             base.Initialize();
             ViewModel.BindToView(this);
             DataContext = ViewModel;
+            // The VI is hosted once the view model is bound, and its session links it to the definition.
+            var viewModel = (GPluginViewModel)ViewModel;
+            if (viewModel.HostVIOptions != null)
+            {
+                GPluginSessionManager.CreateSession(_viHostControl.HostVI(viewModel.HostVIOptions), viewModel.GPluginDefinition);
+            }
         }
     }
 

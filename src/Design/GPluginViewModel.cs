@@ -1,5 +1,5 @@
 using NationalInstruments.Core;
-using NationalInstruments.InstrumentFramework.Document.Plugins.VIHosting;
+using NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting;
 using NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel;
 using NationalInstruments.Shell;
 using NationalInstruments.SourceModel;
@@ -127,7 +127,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
             
             // Only a parseable version is used. The registry key uses major.minor, e.g. version
             // 23.3.1 gives "23.3".
-            if(System.Version.TryParse(VIHostControl.LabVIEWVersion, out System.Version labviewVersion) && labviewVersion.Major >= 0 && labviewVersion.Minor >= 0)
+            if(System.Version.TryParse(Exports.LabVIEWVersion, out System.Version labviewVersion) && labviewVersion.Major >= 0 && labviewVersion.Minor >= 0)
             {
                 var version = labviewVersion.ToString(2);
 
@@ -176,15 +176,15 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
             switch (pluginData.ApplicationContext)
             {
                 case ApplicationContext.Global:
-                    hostVIOptions = HostVIOptions.CreateForGlobalContext(viPath, loadInDebugMode, reentrantExecution, true, searchDirectories, VIShutdownBehavior.CloseAll);
+                    hostVIOptions = HostVIOptions.CreateForGlobalContext(viPath, loadInDebugMode, reentrantExecution, true, searchDirectories, VIShutdownBehavior.HandledExternally);
                     break;
 
                 case ApplicationContext.Project:
-                    hostVIOptions = HostVIOptions.CreateForProjectContext(viPath, pluginData.ProjectPath, loadInDebugMode, reentrantExecution, true, searchDirectories, VIShutdownBehavior.CloseAll);
+                    hostVIOptions = HostVIOptions.CreateForProjectContext(viPath, pluginData.ProjectPath, loadInDebugMode, reentrantExecution, true, searchDirectories, VIShutdownBehavior.HandledExternally);
                     break;
 
                 case ApplicationContext.Unique:
-                    hostVIOptions = HostVIOptions.CreateForNamedContext(viPath, CalculateUniqueContextName(), loadInDebugMode, reentrantExecution, true, searchDirectories, VIShutdownBehavior.CloseAll);
+                    hostVIOptions = HostVIOptions.CreateForNamedContext(viPath, CalculateUniqueContextName(), loadInDebugMode, reentrantExecution, true, searchDirectories, VIShutdownBehavior.HandledExternally);
                     break;
 
                 default:

@@ -77,7 +77,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
             if (!IsVersionSupported(labviewAssemblyVersion, MinimumSupportedVersion))
             {
                 return new ValidationResult(
-                    string.Format(Strings.PluginVersionIsTooOldErrorFormat, fileName));
+                    string.Format(Strings.PluginVersionIsTooOldErrorFormat, fileName, labviewAssemblyVersion, MinimumSupportedVersion));
             }
 
             if (!IsVersionSupported(Version, labviewAssemblyMinimumSupportedVersion))
@@ -179,7 +179,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
             {
                 return new ValidationResult(string.Format(
                     Strings.VersionInformationNotAvailableErrorFormat,
-                    assemblyName));
+                    assemblyName, string.Empty));
             }
 
             // Both version strings must parse with Version.TryParse. An empty or malformed string
@@ -194,7 +194,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
             {
                 return new ValidationResult(string.Format(
                     Strings.VersionInformationNotAvailableErrorFormat,
-                    assemblyName));
+                    assemblyName, versionString + Environment.NewLine + minimumSupportedVersionString));
             }
 
             return ValidationResult.Success;

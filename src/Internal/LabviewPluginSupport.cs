@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using NationalInstruments.Core;
-using NationalInstruments.Document;
 using NationalInstruments.InstrumentFramework.HostedContent;
 
 namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal

@@ -48,6 +48,15 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Abort Plugin.
+        /// </summary>
+        public static string AbortPluginButtonText {
+            get {
+                return ResourceManager.GetString("AbortPluginButtonText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to attention: {0}.
         /// </summary>
         public static string ApplicationNotSupportHeaderFormat {
@@ -71,6 +80,15 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Resources {
         public static string CloseDocumentWithRunningMeasurementMessage {
             get {
                 return ResourceManager.GetString("CloseDocumentWithRunningMeasurementMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A compatible LabVIEW Run-Time Engine is not installed. Install LabVIEW Run-Time Engine {0} or later..
+        /// </summary>
+        public static string CompatibleLabVIEWRuntimeNotInstalled_Message {
+            get {
+                return ResourceManager.GetString("CompatibleLabVIEWRuntimeNotInstalled_Message", resourceCulture);
             }
         }
         
@@ -176,6 +194,24 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to GPlugin Not Responding.
+        /// </summary>
+        public static string GPluginShutdownTimeoutCaption {
+            get {
+                return ResourceManager.GetString("GPluginShutdownTimeoutCaption", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The plugin {0} has not closed yet. Keep waiting for it to close, or abort it..
+        /// </summary>
+        public static string GPluginShutdownTimeoutMessage {
+            get {
+                return ResourceManager.GetString("GPluginShutdownTimeoutMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Invalid assemblies were removed from the path variable. If you are using this measurement model, please verify that the path variable references valid paths and use the models list form to select the valid models..
         /// </summary>
         public static string InvalidAssembliesMessageFormat {
@@ -217,6 +253,33 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Resources {
         public static string InvalidPathMessageFormat {
             get {
                 return ResourceManager.GetString("InvalidPathMessageFormat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Keep Waiting.
+        /// </summary>
+        public static string KeepWaitingButtonText {
+            get {
+                return ResourceManager.GetString("KeepWaitingButtonText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to An error occurred while hosting the VI {0}..
+        /// </summary>
+        public static string PluginErrorOccurredHostingVI {
+            get {
+                return ResourceManager.GetString("PluginErrorOccurredHostingVI", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to An error occurred while hosting the VI {0} in the project {1}..
+        /// </summary>
+        public static string PluginErrorOccurredHostingVIWithProjectName {
+            get {
+                return ResourceManager.GetString("PluginErrorOccurredHostingVIWithProjectName", resourceCulture);
             }
         }
         

@@ -29,6 +29,11 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         public static readonly BindingKeyword ModelDefinitionTypeKeyword = new BindingKeyword(ElementName, GPluginNamespaceSchema.ParsableNamespaceName);
 
         /// <summary>
+        /// The model definition type in its text form, for discovered content.
+        /// </summary>
+        public static readonly string ModelDefinitionTypeString = ModelDefinitionTypeKeyword.ToString();
+
+        /// <summary>
         /// Persisted so a placed instance can find its plugin again through the provider by this
         /// name.
         /// </summary>

@@ -3,6 +3,7 @@ using NationalInstruments.Composition;
 using NationalInstruments.InstrumentFramework.Document.Plugins;
 using NationalInstruments.InstrumentFramework.Document.SourceModel;
 using NationalInstruments.InstrumentFramework.LvDllDocument.Design;
+using NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting;
 using NationalInstruments.InstrumentFramework.TestStandIntegration;
 using NationalInstruments.Shell;
 using NationalInstruments.SourceModel;
@@ -118,8 +119,12 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         {
             // Any running session is closed before the base close so it does not outlive its
             // document.
-            if (GPluginSessionManager.TryLookupSession(this.Definition, out var pluginSession))
-                GPluginSessionManager.CloseSession(pluginSession);
+            if (GPluginSessionManager.TryLookupSession(this.GPluginDefinition, out var pluginSession))
+            {
+                var hostControl = Exports.LookupHostControl(pluginSession.HostId);
+                hostControl.TryGetHostIdAndVIReference(out var hostId, out var viReference);
+                GPluginSessionManager.CloseSession(hostId, hostControl.CloseVIAsync(), viReference);
+            }
 
             base.FinalizeCloseInternal(removeFromProject);
         }

@@ -29,7 +29,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         /// </summary>
         /// <param name="envoy"><see cref="Envoy"/> to create document for</param>
         /// <returns>Document associated with envoy</returns>
-        public Document CreateDocument(Envoy envoy)
+        public Shell.Document CreateDocument(Envoy envoy)
         {
             // The document takes only the host; the definition comes from the envoy when the
             // framework attaches it.

@@ -57,7 +57,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
             readerSettings.ValidationEventHandler += (sender, args) =>
             {
                 string errorMessage = string.Format(CultureInfo.CurrentCulture, Strings.XmlSchemaValidationErrorFormat,
-                    args.Exception.LineNumber, args.Message);
+                    path, args.Exception.LineNumber, args.Exception.LinePosition, args.Message);
                 errorMessagesLocal.Add(errorMessage);
             };
 

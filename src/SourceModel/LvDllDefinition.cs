@@ -210,7 +210,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
                     // Only the file name of DllFileName is kept; the DLL is always loaded from the
                     // LabVIEW plugins directory, not from the stored path.
                     string fileName = NationalInstruments.Core.IO.LongPath.GetFileName(this.DllFileName);
-                    string cachedPluginFilePath = NationalInstruments.Core.IO.LongPath.Combine(Utils.HostedApplicationsUtility.LabviewPluginsDirectory, fileName);
+                    string cachedPluginFilePath = NationalInstruments.Core.IO.LongPath.Combine(NationalInstruments.InstrumentFramework.HostedContent.HostedApplicationsUtility.LabviewPluginsDirectory, fileName);
                     System.IntPtr address;
                     System.Version moduleVersion;
                     System.Version isapiVersion;
@@ -234,7 +234,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
             ulong value = 0UL;
             string failureMessage;
             if (!this.PluginSupport.TryLaunch(this.ViToRun, this.PanelPresentation, this.EditTimeConfiguration, this.RunTimeConfiguration, out value, out failureMessage)) {
-                System.Windows.MessageBox.Show(string.Format(NationalInstruments.InstrumentFramework.LvDllDocument.Resources.Strings.FailedToOpenViMessageFormat, failureMessage));
+                System.Windows.MessageBox.Show(string.Format(NationalInstruments.InstrumentFramework.LvDllDocument.Resources.Strings.FailedToOpenVIMessageFormat, failureMessage));
                 return;
             }
             this.ConfigurationDataValueReference = value;

@@ -174,7 +174,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
                     if (namesSeen.Contains(uniqueName))
                     {
                         NIMessageBox.Show(
-                            string.Format(Strings.DuplicatedPluginErrorMessageFormat, uniqueName),
+                            string.Format(Strings.DuplicatedPluginErrorMessage, uniqueName),
                             Strings.DuplicatedPluginErrorTitle);
                         continue;
                     }

@@ -135,11 +135,11 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
             {
                 if (string.IsNullOrEmpty(_projectPath))
                 {
-                    errorTitle = string.Format(LvDllDocument.Resources.Strings.PluginErrorOccurredHostingVI, _viPath);
+                    errorTitle = string.Format(InstrumentFramework.LvDllDocument.Resources.Strings.PluginErrorOccurredHostingVI, _viPath);
                 }
                 else
                 {
-                    errorTitle = string.Format(LvDllDocument.Resources.Strings.PluginErrorOccurredHostingVIWithProjectName, _viPath,
+                    errorTitle = string.Format(InstrumentFramework.LvDllDocument.Resources.Strings.PluginErrorOccurredHostingVIWithProjectName, _viPath,
                         _projectPath);
                 }
             }
