@@ -23,20 +23,28 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
             get { return ((LvDllDocument)ViewModel.Document).LvDllDefinition; }
         }
 
+        /// <summary>
+        /// The document shows this view only for a loaded plug-in.
+        /// </summary>
+        private Internal.LabviewPluginSupport PluginSupport
+        {
+            get { return (Internal.LabviewPluginSupport)LvDllDefinition.PluginSupport; }
+        }
+
         private void HandleLoaded(object sender, RoutedEventArgs e)
         {
             LvDllDefinition.StartApplication();
-            LvDllDefinition.PluginSupport.SetExternalWindowsParent(_windowsFormsHost);
+            PluginSupport.SetExternalWindowsParent(_windowsFormsHost);
         }
 
         private void HandleSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            LvDllDefinition.PluginSupport.RedrawHostedPanel();
+            PluginSupport.RedrawHostedPanel();
         }
 
         private void HandleUnloaded(object sender, RoutedEventArgs e)
         {
-            LvDllDefinition.PluginSupport.UnhostLvDll();
+            PluginSupport.UnhostLvDll();
         }
     }
 

@@ -1,12 +1,10 @@
-using System;
-using System.Windows.Forms.Integration;
 using NationalInstruments.InstrumentFramework.HostedContent;
 
 namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
 {
     /// <summary>
-    /// Runs the plug-in of one LV plug-in DLL: launch, events, start, configuration, stop and the
-    /// hosting of its panel window.
+    /// Runs the plug-in of one LV plug-in DLL: launch, events, start, configuration and stop. Only a
+    /// loaded plug-in has a panel window, so its hosting is left to <see cref="LabviewPluginSupport"/>.
     /// </summary>
     internal interface ILabviewPluginSupport
     {
@@ -21,11 +19,5 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
         void StopAllOutputs();
 
         void Close(ulong configurationStringDataValueReference);
-
-        void RedrawHostedPanel();
-
-        void SetExternalWindowsParent(WindowsFormsHost hostControl);
-
-        void UnhostLvDll();
     }
 }

@@ -148,7 +148,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
                     var viNameDisplayString = $@"{labviewFileNameStringBuilder} ({LongPath.GetFileNameWithoutExtension(assemblyPath)})";
                     var uniqueNameString = labviewFileNameStringBuilder.ToString();
                     var viName = labviewViNameStringBuilder.ToString();
-                    pluginInformationCollection.Add(new LvPluginInformation(assemblyPath, viNameDisplayString, uniqueNameString, viName, supportedPresentationsBitfield));
+                    pluginInformationCollection.Add(new LvPluginInformation(assemblyPath, uniqueNameString, viNameDisplayString, viName, supportedPresentationsBitfield));
                 }
             }
 

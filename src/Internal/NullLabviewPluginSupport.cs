@@ -1,4 +1,3 @@
-using System.Windows.Forms.Integration;
 using NationalInstruments.InstrumentFramework.HostedContent;
 
 namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
@@ -42,18 +41,6 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
         }
 
         public void Close(ulong configurationStringDataValueReference)
-        {
-        }
-
-        public void RedrawHostedPanel()
-        {
-        }
-
-        public void SetExternalWindowsParent(WindowsFormsHost hostControl)
-        {
-        }
-
-        public void UnhostLvDll()
         {
         }
     }

@@ -217,7 +217,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
 
             public DateTime LastWriteTime { get; }
 
-            public IEnumerable<string> DisplayNameList => pluginInformationForName.Values.Select(pluginInformation => pluginInformation.DisplayName);
+            public IEnumerable<string> DisplayNameList => pluginInformationForName.Keys;
 
             public IEnumerable<LvPluginInformation> LabviewPluginInformationList => pluginInformationForName.Values;
 

@@ -68,7 +68,7 @@ namespace NationalInstruments.Composition
             HostedApplicationsUtility.LabviewPluginsDirectory = pluginsDirectory;
             Assemblies = assemblies.Concat(new[] { typeof(CompositionHost).Assembly }).Distinct().ToArray();
             Types = Assemblies.SelectMany(LoadableTypes).ToArray();
-            Container = new CompositionContainer(new TypeCatalog(Types), _dynamicExports);
+            Container = new CompositionContainer(new TypeCatalog(Types.Where(IsPart)), _dynamicExports);
             Container.ComposeExportedValue<ICompositionHost>(this);
 
             foreach (Type type in Types)
@@ -129,17 +129,45 @@ namespace NationalInstruments.Composition
             Container.Dispose();
         }
 
+        /// <summary>
+        /// Types that derive from user interface types this runtime lacks are left out.
+        /// </summary>
         private static IEnumerable<Type> LoadableTypes(Assembly assembly)
         {
+            Type[] types;
             try
             {
-                return assembly.GetTypes();
+                types = assembly.GetTypes();
             }
             catch (ReflectionTypeLoadException exception)
             {
-                // Types that derive from user interface types this runtime lacks are left out.
-                return exception.Types.Where(type => type != null);
+                types = exception.Types;
             }
+
+            return types.Where(type => type != null && SetsUp(type));
+        }
+
+        private static bool SetsUp(Type type)
+        {
+            try
+            {
+                // Asking whether it implements an interface sets the type up with its base types.
+                typeof(IDisposable).IsAssignableFrom(type);
+                return true;
+            }
+            catch (Exception exception) when (exception is TypeLoadException || exception is FileNotFoundException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Parts are the types exported as a whole; members of other types are not searched for
+        /// exports, since this runtime cannot read the members that name user interface types.
+        /// </summary>
+        private static bool IsPart(Type type)
+        {
+            return type.IsDefined(typeof(ExportAttribute), false) || type.IsDefined(typeof(InheritedExportAttribute), true);
         }
 
         private sealed class DynamicExportProvider : ExportProvider

@@ -360,10 +360,14 @@ namespace NationalInstruments.SourceModel.Envoys
             return envoy;
         }
 
+        /// <summary>
+        /// Calls the definition type's static factory method that carries a matching attribute.
+        /// </summary>
         private Definition Invoke<TAttribute>(Func<TAttribute, bool> matches, BindingKeyword modelDefinitionType)
             where TAttribute : Attribute
         {
             MethodInfo factory = _host.Types
+                .Where(t => typeof(Definition).IsAssignableFrom(t))
                 .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
                 .FirstOrDefault(m => m.GetCustomAttributes<TAttribute>().Any(matches));
             if (factory == null)

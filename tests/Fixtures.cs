@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using NationalInstruments.Composition;
+using NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel;
+using Xunit;
+
+// The plug-in keeps process-wide state (load errors, discovery, sessions), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
+{
+    /// <summary>
+    /// A plug-ins folder of the test's own, and the stand-in host over the plug-in assembly.
+    /// </summary>
+    internal sealed class PluginsFolder : IDisposable
+    {
+        public PluginsFolder()
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lvdll-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path);
+        }
+
+        public string Path { get; }
+
+        public string File(string name) => System.IO.Path.Combine(Path, name);
+
+        /// <summary>
+        /// Writes a .gplugindata file with the given PluginData elements.
+        /// </summary>
+        public string WriteMetadata(string name, params string[] pluginData)
+        {
+            string path = File(name);
+            System.IO.File.WriteAllText(path,
+                "<GPluginMetadata xmlns=\"http://www.ni.com/InstrumentStudio/GPluginMetadata\"><Plugins>" + string.Join(string.Empty, pluginData) + "</Plugins></GPluginMetadata>");
+            return path;
+        }
+
+        public static string Plugin(string uniqueName, string sizes = "LargeAndSmall", string context = "Global", string extra = "") =>
+            $"<PluginData UniqueName=\"{uniqueName}\" DisplayName=\"{uniqueName} Panel\" SupportedPanelSizes=\"{sizes}\" GroupName=\"Group\" PanelType=\"Scope\" VIPath=\"vis/{uniqueName}.vi\" ApplicationContext=\"{context}\" {extra}/>";
+
+        /// <summary>
+        /// Builds the stand-in LV plug-in DLL into this folder with the given compile-time definitions.
+        /// </summary>
+        public string BuildLvPlugin(string name, params string[] definitions)
+        {
+            string output = File(name);
+            string source = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "native", "lvplugin.c");
+            var startInfo = new ProcessStartInfo("gcc", $"-shared -fPIC -o \"{output}\" \"{source}\" -lpthread " + string.Join(" ", definitions))
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            };
+            using (Process gcc = Process.Start(startInfo))
+            {
+                string errors = gcc.StandardError.ReadToEnd();
+                gcc.WaitForExit();
+                Assert.True(gcc.ExitCode == 0, errors);
+            }
+
+            return output;
+        }
+
+        public CompositionHost CreateHost() => new CompositionHost(Path, typeof(GPluginDefinition).Assembly);
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Path, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
