@@ -1,9 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using NationalInstruments.Composition;
+using NationalInstruments.Core;
+using NationalInstruments.InstrumentFramework.Document.Plugins;
 using NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel;
+using NationalInstruments.SourceModel.Envoys;
 using Xunit;
+using HostedContent = NationalInstruments.InstrumentFramework.HostedContent;
 
 // The plug-in keeps process-wide state (load errors, discovery, sessions), so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -73,5 +79,48 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
             {
             }
         }
+    }
+
+    /// <summary>
+    /// The host's steps for placing and opening panels, as the example does them.
+    /// </summary>
+    internal static class HostSteps
+    {
+        public static GPluginDefinition PlaceGPlugin(CompositionHost host, Project project, string uniqueName, string configuration)
+        {
+            var provider = host.GetSharedExportedValue<IPanelPluginProvider>();
+            PanelPluginDescription description = provider.QueryPluginInformationAsync().Result.Single(d => d.UniqueName == uniqueName);
+            Envoy envoy = project.CreateDefinition(provider.ModelDefinitionType, provider.ModelDefinitionType, uniqueName);
+            description.InitializeNewPanel(new PanelInitializationInfo(envoy.ReferenceDefinition, configuration));
+            return (GPluginDefinition)envoy.ReferenceDefinition;
+        }
+
+        public static LvDllDefinition PlaceLvDll(CompositionHost host, Project project, string uniqueName)
+        {
+            var content = host.GetSharedExportedValues<HostedContent.IDiscoverHostedContent>().Single();
+            HostedContent.IHostedPluginInformation plugin = content.QueryPluginInformation().Single(p => p.UniqueName == uniqueName);
+            Envoy envoy = project.CreateDefinition((BindingKeyword)content.DefinitionType, (BindingKeyword)content.ModelDefinitionType, plugin.DisplayName);
+            var information = (HostedContent.IHostedContentInformation)envoy.ReferenceDefinition;
+            information.StartupContent = new[] { plugin.UniqueName };
+            information.PanelPresentation = HostedContent.PanelPresentation.Main;
+            return (LvDllDefinition)envoy.ReferenceDefinition;
+        }
+    }
+
+    /// <summary>
+    /// What the VI host interop stand-in offers in place of a hosted VI.
+    /// </summary>
+    internal static class VIHostStandIn
+    {
+        private const string InteropDll = "NationalInstruments.VIHost.Interop.dll";
+
+        [DllImport(InteropDll)]
+        public static extern void StandInRegisterEvents(ulong hostId, uint shutdownRef, uint stopAllOutputsRef, uint projectSavedRef);
+
+        [DllImport(InteropDll)]
+        public static extern int StandInPostedCount(uint eventRef);
+
+        [DllImport(InteropDll)]
+        public static extern int StandInCompletePostedEvents();
     }
 }

@@ -166,11 +166,16 @@ void Close(uint64_t viReference, uint64_t closeEvent, uint64_t configurationRefe
     pthread_mutex_unlock(&lock);
 }
 
-/* For tests: how often the event was fired, or -1 when it does not exist (any more). */
-int StandInEventFiredCount(uint64_t event)
+/* For tests: how often the application events of this name were fired, or -1 when none exists. */
+int StandInEventFiredCount(const char *eventName)
 {
+    int fired = -1;
     pthread_mutex_lock(&lock);
-    int fired = event >= 1 && event <= MAX_SLOTS && events[event - 1].used ? events[event - 1].fired : -1;
+    for (int i = 0; i < MAX_SLOTS; i++) {
+        if (events[i].used && strcmp(events[i].name, eventName) == 0) {
+            fired = (fired < 0 ? 0 : fired) + events[i].fired;
+        }
+    }
     pthread_mutex_unlock(&lock);
     return fired;
 }
