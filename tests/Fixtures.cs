@@ -46,17 +46,30 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
             $"<PluginData UniqueName=\"{uniqueName}\" DisplayName=\"{uniqueName} Panel\" SupportedPanelSizes=\"{sizes}\" GroupName=\"Group\" PanelType=\"Scope\" VIPath=\"vis/{uniqueName}.vi\" ApplicationContext=\"{context}\" {extra}/>";
 
         /// <summary>
-        /// Builds the stand-in LV plug-in DLL into this folder with the given compile-time definitions.
+        /// Builds the stand-in LV plug-in DLL into this folder, with its plug-ins (PLUGIN entries)
+        /// and versions when given.
         /// </summary>
-        public string BuildLvPlugin(string name, params string[] definitions)
+        public string BuildLvPlugin(string name, string plugins = null, string version = null, string minimumSupportedVersion = null)
         {
             string output = File(name);
             string source = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "native", "lvplugin.c");
-            var startInfo = new ProcessStartInfo("gcc", $"-shared -fPIC -o \"{output}\" \"{source}\" -lpthread " + string.Join(" ", definitions))
+            string arguments = $"-shared -fPIC -o \"{output}\" \"{source}\" -lpthread";
+            if (plugins != null)
             {
-                UseShellExecute = false,
-                RedirectStandardError = true
-            };
+                arguments += " \"-DLV_PLUGINS=" + plugins.Replace("\"", "\\\"") + "\"";
+            }
+
+            if (version != null)
+            {
+                arguments += $" -DLV_VERSION=\\\"{version}\\\"";
+            }
+
+            if (minimumSupportedVersion != null)
+            {
+                arguments += $" -DLV_MINIMUM_SUPPORTED_VERSION=\\\"{minimumSupportedVersion}\\\"";
+            }
+
+            var startInfo = new ProcessStartInfo("gcc", arguments) { UseShellExecute = false, RedirectStandardError = true };
             using (Process gcc = Process.Start(startInfo))
             {
                 string errors = gcc.StandardError.ReadToEnd();
