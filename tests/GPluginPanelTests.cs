@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using NationalInstruments.InstrumentFramework.Document.Plugins;
 using NationalInstruments.InstrumentFramework.LvDllDocument.Resources;
 using NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel;
@@ -81,7 +82,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
         }
 
         [Fact]
-        public void ProjectFileKeepsTheSettingsOfBothKindsOfPanel()
+        public async Task ProjectFileKeepsTheSettingsOfBothKindsOfPanel()
         {
             using (var folder = new PluginsFolder())
             {
@@ -94,7 +95,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
                     HostSteps.PlaceGPlugin(host, project, "Scope", "{edit-time-configuration: e, run-time-configuration: r}");
                     LvDllDefinition lvDll = HostSteps.PlaceLvDll(host, project, "Meter");
                     lvDll.RunTimeConfiguration = "lv run";
-                    project.SaveAsync(projectPath).Wait();
+                    await project.SaveAsync(projectPath);
                 }
 
                 using (var host = folder.CreateHost())

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using NationalInstruments.Core;
 using NationalInstruments.InstrumentFramework.LvDllDocument.Resources;
 using NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel;
@@ -54,7 +55,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
         }
 
         [Fact]
-        public void DuplicateUniqueNameKeepsTheFirstAndRaisesOneToastWhoseClickListsIt()
+        public async Task DuplicateUniqueNameKeepsTheFirstAndRaisesOneToastWhoseClickListsIt()
         {
             using (var folder = new PluginsFolder())
             {
@@ -63,7 +64,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
 
                 using (var host = folder.CreateHost())
                 {
-                    var palette = host.GetSharedExportedValue<GPluginProvider>().QueryPluginInformationAsync().Result.ToList();
+                    var palette = (await host.GetSharedExportedValue<GPluginProvider>().QueryPluginInformationAsync()).ToList();
                     Assert.Equal(new[] { "Scope", "Meter" }, palette.Select(d => d.UniqueName));
                     Assert.Equal(PanelPresentation.Large, palette[0].SupportedPresentations);
 
@@ -102,7 +103,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
         }
 
         [Fact]
-        public void DiscoveredContentListsEachUniqueNameOnceWithItsPresentations()
+        public async Task DiscoveredContentListsEachUniqueNameOnceWithItsPresentations()
         {
             using (var folder = new PluginsFolder())
             {
@@ -113,7 +114,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
                     int shownBefore = NIMessageBox.Shown.Count;
                     var content = host.GetSharedExportedValues<IDiscoverHostedContent>().Single();
 
-                    var plugin = content.QueryPluginInformationAsync().Result.Single();
+                    var plugin = (await content.QueryPluginInformationAsync()).Single();
                     Assert.Equal("Scope", plugin.UniqueName);
                     Assert.Equal(PanelPresentation.Full | PanelPresentation.Compact, plugin.SupportedPresentations);
                     Assert.Equal(GPluginDefinition.ModelDefinitionTypeKeyword, (BindingKeyword)content.ModelDefinitionType);

@@ -51,7 +51,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
         }
 
         [Fact]
-        public void RegisteredEventsArePostedAndAProjectSaveWaitsForTheVIToCompleteIt()
+        public async Task RegisteredEventsArePostedAndAProjectSaveWaitsForTheVIToCompleteIt()
         {
             using (var folder = new PluginsFolder())
             {
@@ -74,7 +74,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
                     Assert.Equal(1, VIHostStandIn.StandInPostedCount(1023));
                     Assert.False(save.IsCompleted);
                     Assert.Equal(2, VIHostStandIn.StandInCompletePostedEvents());
-                    Assert.True(save.Wait(5000));
+                    Assert.Same(save, await Task.WhenAny(save, Task.Delay(5000)));
 
                     GPluginSessionManager.CloseSession(102, Task.CompletedTask, 0);
                 }
@@ -82,7 +82,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
         }
 
         [Fact]
-        public void ProjectCloseWaitsForASessionThatIsClosing()
+        public async Task ProjectCloseWaitsForASessionThatIsClosing()
         {
             using (var folder = new PluginsFolder())
             {
@@ -102,7 +102,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
                     Assert.False(GPluginSessionManager.TryLookupSession(definition, out _));
                     Assert.False(close.IsCompleted);
                     viClosed.SetResult(true);
-                    Assert.True(close.Wait(5000));
+                    Assert.Same(close, await Task.WhenAny(close, Task.Delay(5000)));
                     Assert.False(GPluginSessionManager.TryLookupSession(103, out _));
                 }
             }

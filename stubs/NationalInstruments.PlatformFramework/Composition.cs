@@ -66,8 +66,7 @@ namespace NationalInstruments.Composition
         public CompositionHost(string pluginsDirectory, params Assembly[] assemblies)
         {
             HostedApplicationsUtility.LabviewPluginsDirectory = pluginsDirectory;
-            Assemblies = assemblies.Concat(new[] { typeof(CompositionHost).Assembly }).Distinct().ToArray();
-            Types = Assemblies.SelectMany(LoadableTypes).ToArray();
+            Types = assemblies.Concat(new[] { typeof(CompositionHost).Assembly }).Distinct().SelectMany(LoadableTypes).ToArray();
             Container = new CompositionContainer(new TypeCatalog(Types.Where(IsPart)), _dynamicExports);
             Container.ComposeExportedValue<ICompositionHost>(this);
 
@@ -89,8 +88,6 @@ namespace NationalInstruments.Composition
                 }
             }
         }
-
-        public IReadOnlyList<Assembly> Assemblies { get; }
 
         /// <summary>
         /// The types of the composed assemblies that load here.

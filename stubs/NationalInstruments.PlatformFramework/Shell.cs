@@ -152,14 +152,11 @@ namespace NationalInstruments.Shell
         {
             Category = category;
             Label = label;
-            Time = time;
         }
 
         public ToastNotificationCategory Category { get; }
 
         public string Label { get; }
-
-        public DateTime Time { get; }
     }
 
     /// <summary>
