@@ -6,6 +6,7 @@ using System.Linq;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.InstrumentFramework.Document.Plugins;
+using NationalInstruments.InstrumentFramework.Document.SourceModel;
 using NationalInstruments.InstrumentFramework.LvDllDocument.Internal;
 using NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel;
 using NationalInstruments.InstrumentFramework.TestStandIntegration;
@@ -103,6 +104,7 @@ internal static class Program
 
         var project = new Project(host);
         Envoy envoy = project.CreateDefinition(provider.ModelDefinitionType, provider.ModelDefinitionType, description.DisplayName);
+        envoy.ReferenceDefinition.SetPanelPresentation(description.SupportedPresentations.HasFlag(Plugins.PanelPresentation.Full) ? Plugins.PanelPresentation.Full : Plugins.PanelPresentation.Compact);
         description.InitializeNewPanel(new PanelInitializationInfo(envoy.ReferenceDefinition, configuration));
         Print(project.OpenDocument(envoy));
         project.SaveAsync(System.IO.Path.GetFullPath(projectPath)).Wait();

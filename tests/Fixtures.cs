@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 using NationalInstruments.Composition;
 using NationalInstruments.Core;
 using NationalInstruments.InstrumentFramework.Document.Plugins;
+using NationalInstruments.InstrumentFramework.Document.SourceModel;
+using NationalInstruments.InstrumentFramework.Plugins;
 using NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel;
 using NationalInstruments.SourceModel.Envoys;
 using Xunit;
@@ -104,6 +106,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
             var provider = host.GetSharedExportedValue<IPanelPluginProvider>();
             PanelPluginDescription description = provider.QueryPluginInformationAsync().Result.Single(d => d.UniqueName == uniqueName);
             Envoy envoy = project.CreateDefinition(provider.ModelDefinitionType, provider.ModelDefinitionType, uniqueName);
+            envoy.ReferenceDefinition.SetPanelPresentation(description.SupportedPresentations.HasFlag(PanelPresentation.Full) ? PanelPresentation.Full : PanelPresentation.Compact);
             description.InitializeNewPanel(new PanelInitializationInfo(envoy.ReferenceDefinition, configuration));
             return (GPluginDefinition)envoy.ReferenceDefinition;
         }
