@@ -134,6 +134,9 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
         public static extern void StandInRegisterEvents(ulong hostId, uint shutdownRef, uint stopAllOutputsRef, uint projectSavedRef);
 
         [DllImport(InteropDll)]
+        public static extern void StandInDestroyEvents(ulong hostId);
+
+        [DllImport(InteropDll)]
         public static extern int StandInPostedCount(uint eventRef);
 
         [DllImport(InteropDll)]

@@ -51,7 +51,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
         }
 
         [Fact]
-        public async Task RegisteredEventsArePostedAndAProjectSaveWaitsForTheVIToCompleteIt()
+        public async Task RegisteredEventsArePostedAndAProjectSaveWaitsForTheVIToCompleteItUnlessThePostFails()
         {
             using (var folder = new PluginsFolder())
             {
@@ -74,6 +74,10 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Tests
                     Assert.Equal(1, VIHostStandIn.StandInPostedCount(1023));
                     Assert.False(save.IsCompleted);
                     Assert.Equal(2, VIHostStandIn.StandInCompletePostedEvents());
+                    Assert.Same(save, await Task.WhenAny(save, Task.Delay(5000)));
+
+                    VIHostStandIn.StandInDestroyEvents(102);
+                    save = project.SaveAsync(folder.File("saved.project"));
                     Assert.Same(save, await Task.WhenAny(save, Task.Delay(5000)));
 
                     GPluginSessionManager.CloseSession(102, Task.CompletedTask, 0);

@@ -89,7 +89,13 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
                 // native code finds it.
                 var completionId = GetNextEventCompletionId();
                 var completion = AddPendingEventCompletion(completionId);
-                LVPostProjectSavedEvent(ProjectSavedEventRef, projectPath, completionId);
+                if (LVPostProjectSavedEvent(ProjectSavedEventRef, projectPath, completionId) != 0)
+                {
+                    // A failed post never completes, so its entry is dropped and nothing waits.
+                    RemovePendingEventCompletion(completionId);
+                    return;
+                }
+
                 // Finishes only when native code calls EventComplete with this id; if it never
                 // does, this waits forever.
                 await completion.Task;
@@ -112,7 +118,10 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
                 // The completion is registered but not awaited, so this call returns without
                 // waiting for native code.
                 AddPendingEventCompletion(completionId);
-                LVPostStopAllOutputsEvent(StopAllOutputsEventRef, completionId);
+                if (LVPostStopAllOutputsEvent(StopAllOutputsEventRef, completionId) != 0)
+                {
+                    RemovePendingEventCompletion(completionId);
+                }
             }
         }
 
@@ -265,6 +274,14 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
             }
 
             return taskCompletionSource;
+        }
+
+        private void RemovePendingEventCompletion(long completionId)
+        {
+            lock (_pendingEventCompletions)
+            {
+                _pendingEventCompletions.Remove(completionId);
+            }
         }
     }
 }

@@ -385,7 +385,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
             _setEditTimeConfigurationFunctionHandle = GCHandle.Alloc(_setEditTimeConfigurationFunction, GCHandleType.Normal);
 
             _setRunTimeConfigurationFunction = new SetRunTimeConfigurationFunction(SetRunTimeConfiguration);
-            _setRunTimeConfigurationFunctionHandle = GCHandle.Alloc(_getRunTimeConfigurationFunction, GCHandleType.Normal);
+            _setRunTimeConfigurationFunctionHandle = GCHandle.Alloc(_setRunTimeConfigurationFunction, GCHandleType.Normal);
 
             _freeMarshaledStringFunction = new FreeMarshaledStringFunction(FreeMarshaledString);
             _freeMarshaledStringFunctionHandle = GCHandle.Alloc(_freeMarshaledStringFunction, GCHandleType.Normal);

@@ -104,6 +104,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
             var validationResult = TryGetAssemblyInformation(assemblyPath, out handle, out labviewAssemblyVersion, out labviewAssemblyMinimumSupportedVersion);
             if (!validationResult.IsValid())
             {
+                LvPluginMethods.FreeLibrary(handle);
                 pluginInformationEnumerable = Enumerable.Empty<LvPluginInformation>();
                 return validationResult;
             }

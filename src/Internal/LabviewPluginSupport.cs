@@ -71,10 +71,11 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
                 errorMessageStringBuilder,
                 maximumErrorMessageLength);
 
-            // Success is judged only by the VI reference. The error text written into the builder
-            // is not returned, so errorMessage stays empty.
+            // Success is judged only by the VI reference. On failure the error text written into
+            // the builder is returned.
             if (viRef == UninitializedDataValueReference)
             {
+                errorMessage = errorMessageStringBuilder.ToString();
                 return false;
             }
 

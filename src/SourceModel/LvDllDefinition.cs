@@ -218,6 +218,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
                     if (NationalInstruments.SourceModel.ValidationResultExtensions.IsValid(validationResult)) {
                         this.pluginSupport = new NationalInstruments.InstrumentFramework.LvDllDocument.Internal.LabviewPluginSupport(address, moduleVersion, isapiVersion);
                     } else {
+                        NationalInstruments.InstrumentFramework.LvDllDocument.Internal.LvPluginMethods.FreeLibrary(address);
                         this.pluginSupport = new NationalInstruments.InstrumentFramework.LvDllDocument.Internal.NullLabviewPluginSupport(validationResult.ErrorMessage);
                     }
                 }
@@ -244,8 +245,10 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
 
         /// <summary>
         /// The reference is cleared before Close so the timer is torn down and no poll uses a
-        /// handle that is being closed.
+        /// handle that is being closed; a poll already running finishes first, as both hold the
+        /// element's lock.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void StopApplication() {
             ulong configurationDataValueReference = this.ConfigurationDataValueReference;
             this.ConfigurationDataValueReference = 0UL;
@@ -257,6 +260,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         /// through its own top-level transaction, so an edit-time and run-time change in the same
         /// tick become two undo steps.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void QueryPluginConfiguration(object sender, System.Timers.ElapsedEventArgs e) {
             if (this.configurationDataValueReference != 0UL) {
                 string editTimeConfiguration;

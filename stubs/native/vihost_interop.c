@@ -4,6 +4,8 @@
  * accepts posted events. In place of a hosted VI, StandInRegisterEvents registers a host's events
  * through the kept callbacks, and StandInCompletePostedEvents completes the events posted so far
  * through the kept event-complete callback, as a VI does when it has handled them.
+ * StandInDestroyEvents destroys a host's events, as a VI does when it stops; posting to an event
+ * that is not registered fails.
  */
 #include <stdint.h>
 #include <stddef.h>
@@ -36,7 +38,11 @@ void SetCallbacks(void *initialize, void *getEditTimeConfiguration, void *getRun
 
 static int post(uint32_t eventRef, int64_t completionId)
 {
-    if (postedCount == MAX_EVENTS) {
+    int registeredEvent = 0;
+    for (int i = 0; i < registeredCount; i++) {
+        registeredEvent |= registered[i].eventRef == eventRef;
+    }
+    if (!registeredEvent || postedCount == MAX_EVENTS) {
         return -1;
     }
     posted[postedCount].eventRef = eventRef;
@@ -76,6 +82,16 @@ void StandInRegisterEvents(uint64_t hostId, uint32_t shutdownRef, uint32_t stopA
     registerEvent(registerShutdown, hostId, shutdownRef);
     registerEvent(registerStopAllOutputs, hostId, stopAllOutputsRef);
     registerEvent(registerProjectSaved, hostId, projectSavedRef);
+}
+
+/* Destroys the host's registered events. */
+void StandInDestroyEvents(uint64_t hostId)
+{
+    for (int i = 0; i < registeredCount; i++) {
+        if (registered[i].hostId == hostId) {
+            registered[i].eventRef = 0;
+        }
+    }
 }
 
 /* Returns how many events were posted to eventRef so far. */

@@ -183,9 +183,9 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
         /// <param name="sizeInformation"></param>
         public static void SetupHostControl(UInt64 hostId, UInt64 labviewWindow, Int32 viReference, Int32 closeRef, VISizeInformation sizeInformation)
         {
-            // No null check here: a host ID that is no longer registered throws a
-            // NullReferenceException on the native callback thread.
-            LookupHostControl(hostId).SetupHostControl(labviewWindow, viReference, closeRef, sizeInformation);
+            // A host ID that is no longer registered (uninitialized while its VI was loading) is
+            // ignored.
+            LookupHostControl(hostId)?.SetupHostControl(labviewWindow, viReference, closeRef, sizeInformation);
         }
         #endregion
 

@@ -54,7 +54,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
         private static void HandleThreadFilterMessage(ref MSG message, ref bool handled)
         {
             // Only records the last message and never sets handled, so dispatch is unaffected; the
-            // fields are shared across threads, and reads return whatever message was seen last.
+            // fields are per thread, and reads return the message last seen on the reader's thread.
             _currentMessage = (uint) message.message;
             _currentWParam = message.wParam;
             _currentLParam = message.lParam;
@@ -62,8 +62,11 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
 
         static private ThreadLocal<bool> _filterAdded = new ThreadLocal<bool>();
         // Note that the uninitialized state is 0 (or WM_NULL)
+        [ThreadStatic]
         static uint _currentMessage;
+        [ThreadStatic]
         static IntPtr _currentWParam;
+        [ThreadStatic]
         static IntPtr _currentLParam;
     }
 
