@@ -7,8 +7,8 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument
     [System.ComponentModel.Composition.Export(typeof(NationalInstruments.InstrumentFramework.HostedContent.IDiscoverHostedContent))]
     public class LvDllDocumentType : NationalInstruments.Shell.IDocumentType, NationalInstruments.InstrumentFramework.HostedContent.IDiscoverHostedContent {
         /// <summary>
-        /// Must match the BindsToModelDefinitionType string on LvDllInitializeEnvoyFactory so the
-        /// envoy services bind to this document type.
+        /// Also the BindsToModelDefinitionType of LvDllInitializeEnvoyFactory, so the envoy
+        /// services bind to this document type.
         /// </summary>
         public const string ModelDefinitionType = "NationalInstruments.InstrumentFramework.LvDllDocument";
 

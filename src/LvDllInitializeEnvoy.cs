@@ -1,7 +1,7 @@
 namespace NationalInstruments.InstrumentFramework.LvDllDocument
 {
     [NationalInstruments.SourceModel.Envoys.ExportEnvoyServiceFactory(typeof(NationalInstruments.SourceModel.Envoys.IInitializeEnvoy))]
-    [NationalInstruments.SourceModel.Envoys.BindsToModelDefinitionType("NationalInstruments.InstrumentFramework.LvDllDocument")]
+    [NationalInstruments.SourceModel.Envoys.BindsToModelDefinitionType(LvDllDocumentType.ModelDefinitionType)]
     public class LvDllInitializeEnvoyFactory : NationalInstruments.SourceModel.Envoys.EnvoyServiceFactory {
         protected override NationalInstruments.SourceModel.Envoys.EnvoyService CreateService() {
             return new LvDllInitializeEnvoy();
@@ -17,7 +17,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument
         /// lists.
         /// </summary>
         public NationalInstruments.Core.BindingKeyword InitializeItem(NationalInstruments.SourceModel.Envoys.Envoy envoy, System.Collections.Generic.IList<NationalInstruments.Core.BindingKeyword> addKeywords, System.Collections.Generic.IList<NationalInstruments.Core.BindingKeyword> removeKeywords, bool newDefinition) {
-            return (NationalInstruments.Core.BindingKeyword)"NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel.LvDllDefinition";
+            return (NationalInstruments.Core.BindingKeyword)SourceModel.LvDllDefinition.DefinitionType;
         }
 
         /// <summary>

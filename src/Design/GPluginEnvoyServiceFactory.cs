@@ -8,7 +8,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
     /// The envoy service factory that will be responsible for creating the services that we want to attach to GPluginDefinition envoys
     /// </summary>
     [ExportEnvoyServiceFactory]
-    [BindsToModelDefinitionType("GPluginDefinition", "http://www.ni.com/InstrumentFramework/LvDllDocument/SourceModel/LvDllDocument")]
+    [BindsToModelDefinitionType(SourceModel.GPluginDefinition.ElementName, SourceModel.GPluginNamespaceSchema.ParsableNamespaceName)]
     [BindOnLoaded]
     sealed internal class GPluginEnvoyServiceFactory : EnvoyServiceFactory
     {

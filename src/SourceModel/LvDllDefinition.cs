@@ -11,8 +11,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         public System.Collections.Generic.IReadOnlyCollection<NationalInstruments.DynamicProperties.IAttribute> SynchronizedAttributes { get; } = new NationalInstruments.DynamicProperties.IAttribute[0];
 
         /// <summary>
-        /// Not referenced below; the timer in ConfigurationDataValueReference passes its own
-        /// literal 1000.0, so changing this alone changes nothing.
+        /// The interval of the timer that polls a running panel for its configuration.
         /// </summary>
         private const int GetConfigurationTimerIntervalInMilliseconds = 1000;
 
@@ -126,7 +125,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
 
         public override System.Xml.Linq.XName XmlElementName {
             get {
-                return System.Xml.Linq.XName.Get("LvDllDefinition", "http://www.ni.com/InstrumentFramework/LvDllDocument/SourceModel/LvDllDocument");
+                return System.Xml.Linq.XName.Get(ElementName, LvDllNamespaceSchema.ParsableNamespaceName);
             }
         }
 
@@ -137,12 +136,12 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         }
 
         /// <summary>
-        /// The string here must match DefinitionType and the binding keyword returned by
-        /// LvDllInitializeEnvoy.InitializeItem, or saved documents will not map back to this
+        /// Registered under DefinitionType, the binding keyword that
+        /// LvDllInitializeEnvoy.InitializeItem returns, so saved documents map back to this
         /// factory.
         /// </summary>
-        [NationalInstruments.SourceModel.ExportDefinitionFactory("NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel.LvDllDefinition")]
-        [NationalInstruments.SourceModel.Persistence.XmlParserFactoryMethod("LvDllDefinition", "http://www.ni.com/InstrumentFramework/LvDllDocument/SourceModel/LvDllDocument")]
+        [NationalInstruments.SourceModel.ExportDefinitionFactory(DefinitionType)]
+        [NationalInstruments.SourceModel.Persistence.XmlParserFactoryMethod(ElementName, LvDllNamespaceSchema.ParsableNamespaceName)]
         public static LvDllDefinition Create(NationalInstruments.SourceModel.IElementCreateInfo elementCreateInfo) {
             LvDllDefinition lvDllDefinition = new LvDllDefinition();
             lvDllDefinition.Init(elementCreateInfo);
@@ -173,7 +172,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
                     return;
                 }
                 if (this.getConfigurationTimer == null) {
-                    this.getConfigurationTimer = new System.Timers.Timer(1000.0);
+                    this.getConfigurationTimer = new System.Timers.Timer(GetConfigurationTimerIntervalInMilliseconds);
                     this.getConfigurationTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.QueryPluginConfiguration);
                     this.getConfigurationTimer.Enabled = true;
                 }
@@ -232,13 +231,13 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         /// then are Initialize and Start called.
         /// </summary>
         public void StartApplication() {
-            ulong value = 0UL;
+            ulong configurationDataValueReference = 0UL;
             string failureMessage;
-            if (!this.PluginSupport.TryLaunch(this.ViToRun, this.PanelPresentation, this.EditTimeConfiguration, this.RunTimeConfiguration, out value, out failureMessage)) {
+            if (!this.PluginSupport.TryLaunch(this.ViToRun, this.PanelPresentation, this.EditTimeConfiguration, this.RunTimeConfiguration, out configurationDataValueReference, out failureMessage)) {
                 System.Windows.MessageBox.Show(string.Format(NationalInstruments.InstrumentFramework.LvDllDocument.Resources.Strings.FailedToOpenVIMessageFormat, failureMessage));
                 return;
             }
-            this.ConfigurationDataValueReference = value;
+            this.ConfigurationDataValueReference = configurationDataValueReference;
             this.PluginSupport.Initialize();
             this.PluginSupport.Start();
         }
