@@ -27,8 +27,8 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument
         public NationalInstruments.InstrumentFramework.TestStandIntegration.ITestStandIntegrationOperations TestStandIntegrationOperations {
             get {
                 if (this.testStandIntegrationOperations == null) {
-                    string text = this.LvDllDefinition.DisplayName;
-                    this.testStandIntegrationOperations = new NationalInstruments.InstrumentFramework.TestStandIntegration.TestStandCustomPluginIntegrationOperations(text, text, text, new NationalInstruments.InstrumentFramework.TestStandIntegration.TestStandCustomPluginIntegrationOperations.CreateRuntimeConfigurationDelegate(() => {
+                    string displayName = this.LvDllDefinition.DisplayName;
+                    this.testStandIntegrationOperations = new NationalInstruments.InstrumentFramework.TestStandIntegration.TestStandCustomPluginIntegrationOperations(displayName, displayName, displayName, new NationalInstruments.InstrumentFramework.TestStandIntegration.TestStandCustomPluginIntegrationOperations.CreateRuntimeConfigurationDelegate(() => {
                         return this.LvDllDefinition.RunTimeConfiguration;
                     }));
                 }
@@ -85,9 +85,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument
         /// </summary>
         protected override System.Collections.Generic.IEnumerable<NationalInstruments.Shell.IDocumentEditControlInfo> CreateDefaultEditControls() {
             if (this.LvDllDefinition.PluginSupport is NationalInstruments.InstrumentFramework.LvDllDocument.Internal.LabviewPluginSupport) {
-                Design.LvDllViewInformation[] array = new Design.LvDllViewInformation[1];
-                array[0] = new Design.LvDllViewInformation(this);
-                return array;
+                return new Design.LvDllViewInformation[] { new Design.LvDllViewInformation(this) };
             }
             return NationalInstruments.InstrumentFramework.Document.SourceModel.ShellUtilities.CreateErrorDocumentInformation(this, string.Format(NationalInstruments.InstrumentFramework.LvDllDocument.Resources.Strings.ApplicationNotSupportHeaderFormat, this.LvDllDefinition.DisplayName), ((NationalInstruments.InstrumentFramework.LvDllDocument.Internal.NullLabviewPluginSupport)this.LvDllDefinition.PluginSupport).Message, string.Empty, null);
         }

@@ -135,9 +135,9 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
                 // With no install path registered, the list stays empty rather than failing.
                 if(registryValue != null && !string.IsNullOrEmpty(registryValue))
                 {
-                    AddIfExists(LongPath.Combine(registryValue, $"vi.lib"), true);
-                    AddIfExists(LongPath.Combine(registryValue, $"user.lib"), true);
-                    AddIfExists(LongPath.Combine(registryValue, $"instr.lib"), true);
+                    AddIfExists(LongPath.Combine(registryValue, "vi.lib"), true);
+                    AddIfExists(LongPath.Combine(registryValue, "user.lib"), true);
+                    AddIfExists(LongPath.Combine(registryValue, "instr.lib"), true);
                 }
             }
 

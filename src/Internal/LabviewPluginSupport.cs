@@ -58,7 +58,6 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
                     : LvPluginInformation.SmallPanelBit;
             ulong tmpWindowHandle;
             var errorMessageStringBuilder = new StringBuilder(MaximumErrorMessageLength);
-            int maximumErrorMessageLength = MaximumErrorMessageLength;
             launchDelegate(
                 viToLaunch,
                 panelPresentationConverted,
@@ -69,7 +68,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
                 out viRef,
                 out closeEvent,
                 errorMessageStringBuilder,
-                maximumErrorMessageLength);
+                MaximumErrorMessageLength);
 
             // Success is judged only by the VI reference. On failure the error text written into
             // the builder is returned.
@@ -100,8 +99,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
         {
             LvPluginMethods.TryGetStartDelegateFromHandle(AssemblyHandle, out var startDelegate);
             var errorMessageStringBuilder = new StringBuilder(MaximumErrorMessageLength);
-            var maximumErrorMessageLength = MaximumErrorMessageLength;
-            startDelegate(viRef, errorMessageStringBuilder, maximumErrorMessageLength);
+            startDelegate(viRef, errorMessageStringBuilder, MaximumErrorMessageLength);
         }
 
         public void GetConfiguration(ulong configurationStringDataValueReference, out string editTimeConfiguration, out string runTimeConfiguration)
@@ -113,8 +111,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
                 LvPluginMethods.TryGetConfigurationDelegateFromHandle(AssemblyHandle, out getConfigurationDelegate);
             }
 
-            var maximumConfigurationLengthConv = MaximumConfigurationLength;
-            getConfigurationDelegate(configurationStringDataValueReference, editTimeConfigurationStringBuilder, maximumConfigurationLengthConv, runTimeConfigurationStringBuilder, maximumConfigurationLengthConv);
+            getConfigurationDelegate(configurationStringDataValueReference, editTimeConfigurationStringBuilder, MaximumConfigurationLength, runTimeConfigurationStringBuilder, MaximumConfigurationLength);
             editTimeConfiguration = editTimeConfigurationStringBuilder.ToString();
             runTimeConfiguration = runTimeConfigurationStringBuilder.ToString();
         }

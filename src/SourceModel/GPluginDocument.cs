@@ -96,7 +96,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
             if (!(modelElement is GPluginDefinition))
                 return;
 
-            if ((propertyName == "IsRunning"))
+            if (propertyName == "IsRunning")
             {
                 NotifyPropertyChanged("IsRunning");
             }

@@ -50,7 +50,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
                 }
             }
             XmlReaderSettings readerSettings = new XmlReaderSettings();
-            readerSettings.Schemas.Add(schema); ;
+            readerSettings.Schemas.Add(schema);
             readerSettings.CloseInput = false;
             readerSettings.ValidationType = ValidationType.Schema;
             readerSettings.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings | XmlSchemaValidationFlags.ProcessIdentityConstraints;

@@ -420,7 +420,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
                 uint threadId = NativeMethods.GetCurrentThreadId();
                 // WINEVENT_OUTOFCONTEXT delivers events through this thread's message loop, so the
                 // thread must pump messages for the hook to fire.
-                SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, IntPtr.Zero, _winEventFunc, 0, (uint)threadId, WINEVENT_OUTOFCONTEXT);
+                SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, IntPtr.Zero, _winEventFunc, 0, threadId, WINEVENT_OUTOFCONTEXT);
             }
 
             /// <summary>

@@ -381,8 +381,8 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
             // HTCLIENT, WM_MOUSEMOVE
             HighLowParameter highLowParameter = new HighLowParameter
             {
-                Low = (short) 1,
-                High = (short) 0x0200
+                Low = 1,
+                High = (short) WM_MOUSEMOVE
             };
 
             // Packs hit test HTCLIENT in the low word and WM_MOUSEMOVE in the high word, matching
