@@ -1,4 +1,3 @@
-using System.Windows.Markup;
 using NationalInstruments.Shell;
 
 namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
@@ -6,7 +5,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design
     /// <summary>
     /// Interaction logic for GPluginView.xaml
     /// </summary>
-    public partial class GPluginView : DocumentEditControl, IComponentConnector
+    public partial class GPluginView : DocumentEditControl
     {
         internal const string UniqueId = "NationalInstruments.InstrumentFramework.LvDllDocument.Design.GPluginView";
 

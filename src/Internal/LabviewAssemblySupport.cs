@@ -146,10 +146,10 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Internal
                 // "Scope (MyPanels)".
                 if (isPlugin > 0)
                 {
-                    var viNameDisplayString = $@"{labviewFileNameStringBuilder} ({LongPath.GetFileNameWithoutExtension(assemblyPath)})";
+                    var displayNameString = $@"{labviewFileNameStringBuilder} ({LongPath.GetFileNameWithoutExtension(assemblyPath)})";
                     var uniqueNameString = labviewFileNameStringBuilder.ToString();
                     var viName = labviewViNameStringBuilder.ToString();
-                    pluginInformationCollection.Add(new LvPluginInformation(assemblyPath, uniqueNameString, viNameDisplayString, viName, supportedPresentationsBitfield));
+                    pluginInformationCollection.Add(new LvPluginInformation(assemblyPath, uniqueNameString, displayNameString, viName, supportedPresentationsBitfield));
                 }
             }
 

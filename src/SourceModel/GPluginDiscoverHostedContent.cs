@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
 {
     /// <summary>
-    /// Defines the list of all <see cref="IdelDefinition"/>.
+    /// Defines the list of all <see cref="IPanelPluginInformation"/>.
     /// This class lists "g.plugin" labview wrappers in a g-plugin
     /// </summary>
     [Export(typeof(IDiscoverHostedContent))]

@@ -44,11 +44,11 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
         /// Returns the first match across all cached assemblies, or null if no assembly has the
         /// name.
         /// </summary>
-        internal LvPluginInformation GetPluginInformation(string displayName)
+        internal LvPluginInformation GetPluginInformation(string uniqueName)
         {
             foreach (var assemblyInformation in AssemblyInformationForLocation.Values)
             {
-                if (assemblyInformation.TryGetLvPluginInformation(displayName, out var pluginInformation))
+                if (assemblyInformation.TryGetLvPluginInformation(uniqueName, out var pluginInformation))
                 {
                     return pluginInformation;
                 }
@@ -106,9 +106,9 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
             // path, so a rescan replaces stale entries rather than adding beside them.
             var allAssemblies = LongPathDirectory.GetFiles(HostedApplicationsUtility.LabviewPluginsDirectory, "*.dll");
             var temporaryAssemblyInformationForLocation = new Dictionary<string, LabviewAssemblyInformation>();
-            foreach (var a in allAssemblies)
+            foreach (var assemblyPath in allAssemblies)
             {
-                temporaryAssemblyInformationForLocation.Add(a, new LabviewAssemblyInformation(a));
+                temporaryAssemblyInformationForLocation.Add(assemblyPath, new LabviewAssemblyInformation(assemblyPath));
             }
 
             // A cached entry is kept only if the same path still exists with an identical UTC last
@@ -146,7 +146,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
             var namesSeen = new HashSet<string>();
             foreach (var assemblyInformation in AssemblyInformationForLocation.Values)
             {
-                EnumerableHelper.AddRange(namesSeen, assemblyInformation.DisplayNameList);
+                EnumerableHelper.AddRange(namesSeen, assemblyInformation.UniqueNameList);
             }
 
             var invalidAssemblies = new List<string>();
@@ -157,7 +157,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
                 var assemblyPath = locationAssemblyInformationPair.Key;
                 var assemblyInformation = locationAssemblyInformationPair.Value;
                 var validationResult =
-                    LabviewAssemblySupport.Instance.TryGetAssemblyPlugins(assemblyPath, out var treeItems);
+                    LabviewAssemblySupport.Instance.TryGetAssemblyPlugins(assemblyPath, out var pluginInformationEnumerable);
                 // An invalid assembly is only reported. Its plug-in list is empty, but its entry
                 // is still cached, so it is not retried until its write time changes.
                 if (validationResult == LabviewAssemblySupport.InvalidAssemblyValidationResult)
@@ -165,7 +165,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
                     invalidAssemblies.Add(LongPath.GetFileName(assemblyPath));
                 }
 
-                foreach (var pluginInformation in treeItems)
+                foreach (var pluginInformation in pluginInformationEnumerable)
                 {
                     string uniqueName = pluginInformation.UniqueName;
                     // A duplicate name shows a message box and skips that plug-in. A rescan of an
@@ -217,7 +217,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.SourceModel
 
             public DateTime LastWriteTime { get; }
 
-            public IEnumerable<string> DisplayNameList => pluginInformationForName.Keys;
+            public IEnumerable<string> UniqueNameList => pluginInformationForName.Keys;
 
             public IEnumerable<LvPluginInformation> LabviewPluginInformationList => pluginInformationForName.Values;
 

@@ -192,20 +192,20 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
         #region Callback Registration and Initialization
         private static ulong _nextHostId = 0;
         private static bool _callbacksRegistered = false;
-        private static bool? _isCompatibleLabVIEWRuntimeVersionIntalled;
+        private static bool? _isCompatibleLabVIEWRuntimeVersionInstalled;
 
         internal static bool IsCompatibleLabVIEWRuntimeVersionInstalled()
         {
-            // Initialize _isCompatibleLabVIEWRuntimeVersionIntalled
-            if (!_isCompatibleLabVIEWRuntimeVersionIntalled.HasValue)
+            // Initialize _isCompatibleLabVIEWRuntimeVersionInstalled
+            if (!_isCompatibleLabVIEWRuntimeVersionInstalled.HasValue)
             {
-                // Update _isCompatibleLabVIEWRuntimeVersionIntalled
-                _isCompatibleLabVIEWRuntimeVersionIntalled = FindCompatibleLabVIEWRuntimeInRegistry();
+                // Update _isCompatibleLabVIEWRuntimeVersionInstalled
+                _isCompatibleLabVIEWRuntimeVersionInstalled = FindCompatibleLabVIEWRuntimeInRegistry();
             }
 
             // The registry is read once; later installs or removals of the runtime are not seen
             // until the process restarts.
-            return _isCompatibleLabVIEWRuntimeVersionIntalled.Value;
+            return _isCompatibleLabVIEWRuntimeVersionInstalled.Value;
         }
 
         // We need a host ID before we can load up a VI to be hosted so register callbacks for the native code up front

@@ -52,7 +52,7 @@ namespace NationalInstruments.InstrumentFramework.LvDllDocument.Design.VIHosting
         public VIApplicationContext ApplicationContext { get; }
 
         /// <summary>
-        /// Path of the .vi to be hosted. This must exists at the time <see cref="VIHostControl.Initialize(HostVIOptions)"/> is called.
+        /// Path of the .vi to be hosted. This must exists at the time <see cref="VIHostControl.HostVI(HostVIOptions)"/> is called.
         /// </summary>
         public string VIPath { get; }
 
